@@ -15,6 +15,7 @@ internal sealed class ConnectTray : ApplicationContext
     {
         using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("alnomex.ico")) using (Icon loaded = new Icon(s)) brandIcon = (Icon)loaded.Clone();
         ContextMenuStrip menu = new ContextMenuStrip();
+        menu.Items.Add("Revocar webs autorizadas", null, (_, __) => host.Revoke());
         menu.Items.Add("Cerrar AlnoMex Connect", null, (_, __) => ExitThread());
         icon = new NotifyIcon { Icon = brandIcon, Text = "AlnoMex Connect 2.0.21", Visible = true, ContextMenuStrip = menu };
         new Thread(() =>

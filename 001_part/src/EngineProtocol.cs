@@ -37,7 +37,7 @@ sealed class EngineTransport : IEngineTransport
         // USB_<code>.
         if (!Convert.ToBoolean(result["ok"])) throw new NativeFailure(Convert.ToInt32(result["error"]));
         var values = new List<byte>();
-        foreach (object item in (System.Collections.IEnumerable)result["data"]) values.Add(Convert.ToByte(item));
+        foreach (object item in (System.Collections.IEnumerable)result["bytes"]) values.Add(Convert.ToByte(item));
         return values.ToArray();
     }
 }

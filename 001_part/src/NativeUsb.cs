@@ -183,7 +183,7 @@ sealed class NativeUsb : IDisposable
         // A hash is produced only when exactly one device is found. The path is lowercased first
         // so that case differences give the same hash.
         if (paths.Count == 1) using (SHA256 h = SHA256.Create()) hash = Hex(h.ComputeHash(Encoding.UTF8.GetBytes(paths[0].ToLowerInvariant())));
-        return new { xboxCount = paths.Count, devicePathHash = hash };
+        return new { count = paths.Count, fingerprint = hash };
     }
     // Describir los mandos físicos cableados mediante identidad USB, sin acceder al contenido exclusivo.
     internal static object Discovery()
@@ -202,7 +202,7 @@ sealed class NativeUsb : IDisposable
         var paths = Paths();
         string hash = null;
         if (paths.Count == 1) using (SHA256 h = SHA256.Create()) hash = Hex(h.ComputeHash(Encoding.UTF8.GetBytes(paths[0].ToLowerInvariant())));
-        return new { xboxCount = paths.Count, devicePathHash = hash };
+        return new { count = paths.Count, fingerprint = hash };
     }
     readonly object gate = new object();
     internal string LastOperation = "idle";
@@ -244,7 +244,7 @@ sealed class NativeUsb : IDisposable
                 previousBlock = null; previousTrigger = null; matchingReads = 0; triggerReads = 0;
                 triggerBackupWritten = false;
                 backupWritten = false; backupPath = null;
-                return new { connectionId = connection, vendorId = 0x045E, productId = pid, serial = serial, model = ModelName(pid), engine = "Native EP0 via dc1-controller", hostCalibration = pid == 0x02EA || pid == 0x02DD || pid == 0x02D1, firmware = ReadFirmware() };
+                return new { connection = connection, vendorId = 0x045E, productId = pid, serialNumber = serial, model = ModelName(pid), engine = "Native EP0 via dc1-controller", hostCalibration = pid == 0x02EA || pid == 0x02DD || pid == 0x02D1, firmware = ReadFirmware() };
             }
         }
     }

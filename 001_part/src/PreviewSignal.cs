@@ -5,9 +5,9 @@ internal static class PreviewSignal
 {
     static string Name
     {
-        // The Local\ prefix plus the user's SID scopes the event to this session and user, so
-        // copies run by other users never see it.
-        get { return @"Local\AlnoMexPreview-" + WindowsIdentity.GetCurrent().User.Value; }
+        // The Local\ prefix plus the user's SID (the user name where the SID cannot be read) scopes
+        // the event to this session and user, so copies run by other users never see it.
+        get { string user; try { user = WindowsIdentity.GetCurrent().User.Value; } catch (System.NotImplementedException) { user = System.Environment.UserName; } return @"Local\AlnoMexPreview-" + user; }
     }
 
     internal static EventWaitHandle Open()

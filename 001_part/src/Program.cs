@@ -25,7 +25,7 @@ internal static class Program
     {
         try
         {
-            if (Bridge.Allowed("https://controllerlab.example.evil.test") || Bridge.Allowed("null") || Bridge.Allowed("http://evil.test") || !Bridge.Allowed("https://controllerlab.example")) throw new Exception("Origen incorrecto");
+            if (Bridge.Allowed("https://controllerlab.example.evil.test") || !Bridge.NeedsConsent("null", true) || Bridge.Allowed("http://evil.test") || !Bridge.Allowed("https://controllerlab.example")) throw new Exception("Origen incorrecto");
             bool input; byte[] p = NativeUsb.Packet(0x1004, 0x1002, new byte[0], out input);
             if (!input || p.Length != 81) throw new Exception("Paquete incorrecto");
             bool rejected = false; try { NativeUsb.Packet(0x200, 1, new byte[] { 1, 2 }, out input); } catch (InvalidDataException) { rejected = true; }
