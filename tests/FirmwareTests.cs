@@ -44,8 +44,7 @@ public class FirmwareTests
     [Fact]
     public void FirmwareHostInspectsThePadAndRefusesAPackageThatIsNotTheReviewedOne()
     {
-        string folder = Path.Combine(Path.GetTempPath(), "alnomex-" + Guid.NewGuid().ToString("N")), package = Path.Combine(folder, "firmware.bin");
-        Directory.CreateDirectory(folder);
+        string folder = Tray.Folder(), package = Path.Combine(folder, "firmware.bin");
         File.WriteAllBytes(package, new byte[4096]);
         using (var inspect = Tray.Start(Host, "--inspect", folder, "STUB_PAD_FIRMWARE=5.21.3242.0"))
         {

@@ -18,13 +18,19 @@ internal sealed class Tray : IDisposable
 {
     internal static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
     internal const string Page = "https://controllerlab.example";
-    internal readonly string Data = Path.Combine(Path.GetTempPath(), "alnomex-" + Guid.NewGuid().ToString("N"));
+    internal readonly string Data = Folder();
     internal string Token;
     private readonly Process process;
 
+    internal static string Folder()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "alnomex-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        return folder;
+    }
+
     internal Tray(params string[] settings)
     {
-        Directory.CreateDirectory(Data);
         var start = new ProcessStartInfo("sh", "\"" + Path.Combine(Root, "stubs", "connect.sh") + "\" --local") { UseShellExecute = false, WorkingDirectory = Data };
         Configure(start, settings);
         process = Process.Start(start);

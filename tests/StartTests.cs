@@ -9,17 +9,10 @@ public class StartTests
     private static readonly string Program = Path.Combine(Tray.Root, "001_part", "bin", "Debug", "net48", "AlnoMexConnect.exe");
     private static readonly object Probe = new { c = "6f9619ff-8b86-d011-b42d-00c04fc964ff", q = 2 };
 
-    private static string Folder()
-    {
-        string folder = Path.Combine(Path.GetTempPath(), "alnomex-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        return folder;
-    }
-
     [Fact]
     public void SelfTestOfTheBuiltProgramPasses()
     {
-        string folder = Folder();
+        string folder = Tray.Folder();
         using (var run = Tray.Start(Program, "--self-test", folder))
         {
             Assert.True(run.WaitForExit(60000));
@@ -32,7 +25,7 @@ public class StartTests
     [Fact]
     public void PrepareInstallsRegistersAndStartsTheInstalledCopyWhichThenRunsItself()
     {
-        string folder = Folder(), before = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        string folder = Tray.Folder(), before = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
         try
         {
@@ -59,7 +52,7 @@ public class StartTests
     [Fact]
     public void RevokeRefusesATokenPairedBeforeIt()
     {
-        string folder = Folder(), before = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        string folder = Tray.Folder(), before = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
         try
         {
