@@ -1,6 +1,6 @@
 /* Stand-in for one simulated wired Xbox pad: the setupapi.dll, kernel32.dll and xinput1_4.dll
    functions that AlnoMex Connect and Firmware-Host import, answering as the pad, its driver and
-   XInput would. Built as one shared library; see README (stand-ins) and ../shared/stand-ins.md. */
+   XInput would. Built as one shared library; see README (stand-ins). */
 #define _GNU_SOURCE
 #include <errno.h>
 #include <math.h>

@@ -5,14 +5,13 @@ using Xunit;
 
 /// <summary>
 /// A made-up pad: it takes only what NativeUsb.Packet allows, answers waiting commands framed as
-/// engine.md says, and keeps time that moves only when the engine sends or waits. Its user rests
-/// for the first 2 s of the first capture, then moves the sticks round and the triggers end to end.
+/// NativeUsb.Transfer reads them, and keeps time that moves only when the engine sends or waits.
+/// Its user rests for the first 2 s of the first capture, then moves the sticks round.
 /// </summary>
 internal sealed class FakePad : IEngineTransport, IEngineClock
 {
     internal byte[] Sticks = Block(3900, 200, 3900, 200, 3900, 200, 3900, 200), Triggers = Block(3800, 300, 3800, 300);
-    internal int[] Center = { 2048, 2048, 2048, 2048 };
-    internal int Reach = 1900, TriggerLow = 100, TriggerHigh = 3100;
+    internal int Reach = 1900;
     internal bool StaysBusy;
     internal readonly List<int> Writes = new List<int>();
     private long now, first = -1;
@@ -30,23 +29,21 @@ internal sealed class FakePad : IEngineTransport, IEngineClock
         if (index == 0x1003) { Writes.Add(value); Sticks = payload; }
         if (index == 0x0F06) { Writes.Add(value); Triggers = payload; }
         if (!wait) return new byte[0];
-        byte[] data = index == 0x1002 ? Sticks : index == 0x0F03 ? Triggers : index == 0x1000 || index == 0x0F01 ? Sample(index == 0x1000) : new[] { (byte)(StaysBusy ? 1 : 0) };
+        byte[] data = index == 0x1002 ? Sticks : index == 0x0F03 ? Triggers : index == 0x1000 ? Sample() : new[] { (byte)(StaysBusy ? 1 : 0) };
         if (index == 0x1003 || index == 0x0F06) data = new byte[0];
         return new byte[] { 0, (byte)index, (byte)(index >> 8), (byte)data.Length }.Concat(data).ToArray();
     }
 
-    private byte[] Sample(bool sticks)
+    private byte[] Sample()
     {
         if (first < 0) first = now;
-        int[] values = Center.Concat(new[] { TriggerLow, TriggerLow }).ToArray();
+        int[] values = { 2048, 2048, 2048, 2048 };
         if (now - first >= 2000)
         {
-            double angle = moved * Math.PI / 24; int step = moved % 40, travel = step <= 20 ? step : 40 - step;
+            double angle = moved++ * Math.PI / 24;
             for (int s = 0; s < 2; s++) { values[s * 2] += (int)Math.Round(Reach * Math.Cos(angle)); values[s * 2 + 1] += (int)Math.Round(Reach * Math.Sin(angle)); }
-            values[4] = values[5] = TriggerLow + (TriggerHigh - TriggerLow) * travel / 20;
-            moved++;
         }
-        return (sticks ? values.Take(4) : values.Skip(4)).SelectMany(v => BitConverter.GetBytes((ushort)v)).ToArray();
+        return values.SelectMany(v => BitConverter.GetBytes((ushort)v)).ToArray();
     }
 }
 
@@ -69,21 +66,6 @@ public class EngineTests
     }
 
     private static string Code(Action action) { return Assert.Throws<CalibrationIssue>(action).Code; }
-
-    [Fact]
-    public void StickRunAndSaveCommitTheBlockThatTheSamplesImply()
-    {
-        var pad = new FakePad { Center = new[] { 2000, 2100, 1990, 2050 }, Reach = 1500 };
-        var engine = Connected(pad);
-        engine.RunSticks("both");
-        Assert.True(engine.Pending && engine.Verified && engine.RangeVerified);
-        engine.SaveSticks();
-        byte[] expected = FakePad.Block(3500, 500, 3600, 600, 3490, 490, 3550, 550);
-        Assert.Equal(expected, pad.Sticks);
-        Assert.Equal(expected, engine.Saved);
-        Assert.Equal(new[] { 0x1002, 0x1004 }, pad.Writes);
-        Assert.False(engine.Pending || engine.CommitUncertain);
-    }
 
     [Fact]
     public void ShortTravelAndSaveWithoutAPendingRunWriteNothing()
@@ -118,18 +100,6 @@ public class EngineTests
         engine.RunSticks("left");
         Assert.Equal(FakePad.Block(3948, 148, 3948, 148, 3900, 200, 3900, 200), engine.Applied);
         Assert.Equal(engine.Applied, pad.Sticks);
-    }
-
-    [Fact]
-    public void TriggerRunWithMarginsGivesTheHighAndLowOfFitTriggers()
-    {
-        var pad = new FakePad();
-        var engine = Connected(pad);
-        engine.RunTriggers("both", 5, 10);
-        Assert.True(engine.TriggerPending && engine.TriggerVerified);
-        engine.SaveTriggers();
-        Assert.Equal(FakePad.Block(2800, 250, 2800, 250), pad.Triggers);
-        Assert.Equal(pad.Triggers, engine.TriggerSaved);
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 using Xunit;
 
 public class FirmwareTests
@@ -45,7 +46,15 @@ public class FirmwareTests
     public void FirmwareHostInspectsThePadAndRefusesAPackageThatIsNotTheReviewedOne()
     {
         string folder = Tray.Folder(), package = Path.Combine(folder, "firmware.bin");
-        File.WriteAllBytes(package, new byte[4096]);
+        var image = new byte[1171712];
+        using (var writer = new BinaryWriter(new MemoryStream(image)))
+        {
+            writer.Write(Encoding.ASCII.GetBytes("rdhm")); writer.Write(1u); writer.Write((ushort)0x045E); writer.Write((ushort)0x02EA);
+            foreach (ushort part in new ushort[] { 5, 23, 6, 0 }) writer.Write(part);
+            writer.Seek(28, SeekOrigin.Begin); writer.Write(1u);
+            writer.Seek(64, SeekOrigin.Begin); writer.Write(2u); writer.Write(0u); writer.Write(128u); writer.Write((uint)image.Length - 128);
+        }
+        File.WriteAllBytes(package, image);
         using (var inspect = Tray.Start(Host, "--inspect", folder, "STUB_PAD_FIRMWARE=5.21.3242.0"))
         {
             Assert.Equal("{\"event\":\"ready\",\"pid\":746,\"firmware\":\"5.21.3242.0\"}", inspect.StandardOutput.ReadLine());
@@ -54,7 +63,7 @@ public class FirmwareTests
         }
         using (var test = Tray.Start(Host, "--test \"" + package + "\"", folder))
         {
-            Assert.Contains("\"event\":\"error\"", test.StandardOutput.ReadLine());
+            Assert.Equal("{\"event\":\"error\",\"stage\":\"native-service\",\"error\":\"La huella del paquete no coincide con la referencia oficial revisada.\"}", test.StandardOutput.ReadLine());
             Assert.True(test.WaitForExit(30000));
             Assert.Equal(1, test.ExitCode);
         }
