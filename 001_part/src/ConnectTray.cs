@@ -22,8 +22,10 @@ internal sealed class ConnectTray : ApplicationContext
         {
             while (!exiting)
             {
-                try { previewSignal.WaitOne(); if (!exiting) host.EnablePreview(); }
+                try { previewSignal.WaitOne(); }
                 catch { break; }
+                try { if (!exiting) host.EnablePreview(); }
+                catch { }
             }
         }) { IsBackground = true }.Start();
     }

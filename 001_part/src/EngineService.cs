@@ -96,7 +96,7 @@ internal sealed class EngineService : IDisposable
                 {
                     try { if (op == 14) firmwareJob.Prepare(expectedFingerprint, deviceSerial, check, firmwarePid); else firmwareJob.Run(expected, check); }
                     catch (Exception issue) { firmwareJob.Fail(issue.Message); }
-                    finally { lock (gate) busy = false; }
+                    finally { lock (gate) { busy = false; if (closed) Dispose(); } }
                 }) { IsBackground = true, Name = "AlnoMex firmware" }.Start();
                 return firmwareJob.State();
             }
@@ -232,6 +232,7 @@ internal sealed class EngineService : IDisposable
                     capture.Finish(problem, phase.Step, engine);
                     if (engine != null) engine.Trace = _ => { };
                     if (gen == generation) busy = false;
+                    if (closed && !busy) Dispose();
                 }
             }
         }) { IsBackground = true, Name = "AlnoMex calibration" }.Start();
@@ -335,8 +336,8 @@ internal sealed class EngineService : IDisposable
     public void Dispose()
     {
         lock (gate) { cancel = true; closed = true; }
-        // With a worker running, cleanup is left undone here; the worker sees closed through its
-        // cancellation checks.
+        // With a worker running, cleanup is left to it: the worker sees closed through its
+        // cancellation checks, and its finally calls Dispose again once busy is cleared.
         if (!busy) { if (engine != null) engine.CloseSeries(); usb.Dispose(); }
     }
 }

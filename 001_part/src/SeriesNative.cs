@@ -208,6 +208,9 @@ sealed class SeriesNative : IDisposable
             queriesCancelled = false;
             received = 0;
             omitted = 0;
+            // A reader stopped by an error leaves its handle open; it is closed before a new one
+            // replaces it.
+            if (handle != IntPtr.Zero) CloseHandle(handle);
             handle = CreateFile(@"\\.\XboxGIP", 0xc0000000, 3, IntPtr.Zero, 3, 0x40000080, IntPtr.Zero);
             CheckHandle(handle);
             // The reader thread starts only after enumeration is confirmed; on timeout or error
