@@ -335,9 +335,9 @@ internal sealed class EngineService : IDisposable
     }
     public void Dispose()
     {
-        lock (gate) { cancel = true; closed = true; }
         // With a worker running, cleanup is left to it: the worker sees closed through its
         // cancellation checks, and its finally calls Dispose again once busy is cleared.
+        lock (gate) { cancel = true; closed = true; if (busy) return; }
         if (!busy) { if (engine != null) engine.CloseSeries(); usb.Dispose(); }
     }
 }
