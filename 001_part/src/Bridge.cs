@@ -81,12 +81,12 @@ internal sealed class Bridge : IDisposable
                 string[] lines = Encoding.ASCII.GetString(head.ToArray()).Split(new[] { "\r\n" }, StringSplitOptions.None);
                 string[] request = lines[0].Split(' '); if (request.Length != 3) throw new IOException("Solicitud no válida.");
                 Dictionary<string, string> headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                for (int i = 1; i < lines.Length; i++) { int p = lines[i].IndexOf(':'); if (p > 0) { string n2 = lines[i].Substring(0, p); if (headers.ContainsKey(n2)) throw new IOException("Cabecera repetida."); headers.Add(n2, lines[i].Substring(p + 1).Trim()); } }
-                string host; if (!headers.TryGetValue("Host", out host) || host != "127.0.0.1:43827") { Reply(stream, 403, "Forbidden", "text/plain", null); return; }
+                for (int i = 1; i < lines.Length; i++) { int p = lines[i].IndexOf(':'); if (p > 0) { string name = lines[i].Substring(0, p); if (headers.ContainsKey(name)) throw new IOException("Cabecera repetida."); headers.Add(name, lines[i].Substring(p + 1).Trim()); } }
+                string host, header; if (!headers.TryGetValue("Host", out host) || host != "127.0.0.1:43827") { Reply(stream, 403, "Forbidden", "text/plain", null); return; }
                 string path = request[1], method = request[0]; byte[] body = null;
                 if (method == "POST")
                 {
-                    int size; if (!headers.TryGetValue("Content-Length", out host) || !int.TryParse(host, out size) || size < 2 || size > 8192) throw new IOException("Longitud no válida.");
+                    int size; if (!headers.TryGetValue("Content-Length", out header) || !int.TryParse(header, out size) || size < 2 || size > 8192) throw new IOException("Longitud no válida.");
                     body = new byte[size]; int total = 0;
                     while (total < size) { int r = stream.Read(body, total, size - total); if (r == 0) throw new IOException("Cuerpo incompleto."); total += r; }
                 }
@@ -96,10 +96,10 @@ internal sealed class Bridge : IDisposable
                 if (!allowedOrigin || !routeKnown) { Reply(stream, 403, "Forbidden", "text/plain", origin); return; }
                 if (method == "OPTIONS")
                 {
-                    string method2; if (!headers.TryGetValue("Access-Control-Request-Method", out method2) || (method2 != "POST" && method2 != "GET")) { Reply(stream, 403, "Forbidden", "text/plain", origin); return; }
+                    string requestedMethod; if (!headers.TryGetValue("Access-Control-Request-Method", out requestedMethod) || (requestedMethod != "POST" && requestedMethod != "GET")) { Reply(stream, 403, "Forbidden", "text/plain", origin); return; }
                     Reply(stream, 204, "", "text/plain", origin); return;
                 }
-                if (method != "POST" || !headers.TryGetValue("Content-Type", out host) || host != "application/json" || headers.ContainsKey("Transfer-Encoding")) { Reply(stream, 403, "Forbidden", "text/plain", origin); return; }
+                if (method != "POST" || !headers.TryGetValue("Content-Type", out header) || header != "application/json" || headers.ContainsKey("Transfer-Encoding")) { Reply(stream, 403, "Forbidden", "text/plain", origin); return; }
                 Dictionary<string, object> json = Json().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(body));
                 if (path == "/bridge/pair")
                 {
@@ -122,18 +122,18 @@ internal sealed class Bridge : IDisposable
                     }
                     return;
                 }
-                string expected; object oid; Guid id; int limit; object value;
+                string expected; object oid; Guid id; int op; object value;
                 lock (pairing)
                 {
-                    if (!tokens.TryGetValue(origin, out expected) || !headers.TryGetValue("X-AlnoMex-Token", out host) || host != expected) { Reply(stream, 403, "{\"error\":\"Vuelve a autorizar AlnoMex Connect.\"}", "application/json", origin); return; }
+                    if (!tokens.TryGetValue(origin, out expected) || !headers.TryGetValue("X-AlnoMex-Token", out header) || header != expected) { Reply(stream, 403, "{\"error\":\"Vuelve a autorizar AlnoMex Connect.\"}", "application/json", origin); return; }
                 }
                 if (path != "/x") { Reply(stream, 404, "Not found", "text/plain", origin); return; }
                 if (!json.TryGetValue("c", out oid) || !Guid.TryParse(Convert.ToString(oid), out id)) throw new CalibrationIssue("REQUEST");
                 if (!json.TryGetValue("q", out value)) throw new CalibrationIssue("REQUEST"); double number;
-                if (!double.TryParse(Convert.ToString(value), out number) || Double.IsNaN(number) || number != Math.Truncate(number) || number < 1 || number > 15) throw new CalibrationIssue("REQUEST"); limit = (int)number;
-                Dictionary<string, object> request2 = json.ContainsKey("d") ? json["d"] as Dictionary<string, object> : new Dictionary<string, object>();
-                if (request2 == null) throw new CalibrationIssue("REQUEST");
-                object result = engine.Request(origin + "|" + id.ToString("N"), limit, request2);
+                if (!double.TryParse(Convert.ToString(value), out number) || Double.IsNaN(number) || number != Math.Truncate(number) || number < 1 || number > 15) throw new CalibrationIssue("REQUEST"); op = (int)number;
+                Dictionary<string, object> data = json.ContainsKey("d") ? json["d"] as Dictionary<string, object> : new Dictionary<string, object>();
+                if (data == null) throw new CalibrationIssue("REQUEST");
+                object result = engine.Request(origin + "|" + id.ToString("N"), op, data);
                 Reply(stream, 200, Json().Serialize(result), "application/json", origin);
             }
             catch (Exception ex)

@@ -245,8 +245,8 @@ internal sealed class EngineService : IDisposable
         lock (gate) { if (engine != null) engine.CloseSeries(); engine = null; connection = null; device = null; fingerprint = null; fault = false; }
         usb.Dispose();
         // Retries AttachOnce through ConnectionRecovery, disposing USB between attempts, stopping
-        // on cancel or close, and logging each failed attempt with its next attempt number.
-        ConnectionRecovery.Identify(() => AttachOnce(), () => usb.Dispose(), Thread.Sleep, () => { if (cancel || closed) throw new OperationCanceledException(); }, (exception, nextAttempt) => LogFailure("g", exception is NativeFailure ? "USB_" + ((NativeFailure)exception).Code : exception is Win32Exception ? "USB_" + ((Win32Exception)exception).NativeErrorCode : exception is CalibrationIssue ? ((CalibrationIssue)exception).Code : "CONNECTION", "identify-attempt", 1, nextAttempt));
+        // on cancel or close, and logging each failed attempt with its number.
+        ConnectionRecovery.Identify(() => AttachOnce(), () => usb.Dispose(), Thread.Sleep, () => { if (cancel || closed) throw new OperationCanceledException(); }, (exception, attempt) => LogFailure("g", exception is NativeFailure ? "USB_" + ((NativeFailure)exception).Code : exception is Win32Exception ? "USB_" + ((Win32Exception)exception).NativeErrorCode : exception is CalibrationIssue ? ((CalibrationIssue)exception).Code : "CONNECTION", "identify-attempt", 1, attempt));
     }
     private string PresenceKey()
     {

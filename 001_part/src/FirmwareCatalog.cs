@@ -72,7 +72,7 @@ static class FirmwareProfiles
         // count is capped at 10 before the table is read, so the table takes at most 64 + 640
         // bytes; the 64L product keeps the size test in long arithmetic.
         if (count < 1 || count > 10 || bytes.Length < 64 + count * 64L) throw new InvalidDataException("Tabla de componentes incompleta.");
-        var pids = new HashSet<uint>();
+        var ids = new HashSet<uint>();
         var ranges = new List<Tuple<uint, uint>>();
         var parts = new List<object>();
         long end = 64 + count * 64L;
@@ -83,7 +83,7 @@ static class FirmwareProfiles
             uint offset = BitConverter.ToUInt32(bytes, d + 8), size = BitConverter.ToUInt32(bytes, d + 12);
             // offset plus size is summed as ulong so a uint wrap cannot pass the bounds test; each
             // id from 1 to 7 may appear once, and only bit 0 of flags may be set.
-            if (!pids.Add(id) || id < 1 || id > 7 || (flags & ~1u) != 0 || size == 0 ||
+            if (!ids.Add(id) || id < 1 || id > 7 || (flags & ~1u) != 0 || size == 0 ||
                 offset < 64 + count * 64U || (ulong)offset + size > (ulong)bytes.LongLength)
                 throw new InvalidDataException("Componente fuera del paquete.");
             // Component 1 is accepted only with the mandatory flag set and only for products

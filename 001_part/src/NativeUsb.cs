@@ -89,10 +89,10 @@ sealed class NativeUsb : IDisposable
         if (data.Length != axes * 4) throw new InvalidDataException("Longitud de bloque no válida.");
         for (int i = 0; i < axes; i++)
         {
-            int min = BitConverter.ToUInt16(data, i * 4), max = BitConverter.ToUInt16(data, i * 4 + 2);
+            int high = BitConverter.ToUInt16(data, i * 4), low = BitConverter.ToUInt16(data, i * 4 + 2);
             // For every axis, the first value must be at most 0x0FFF and strictly greater than the
             // second value. Any other block is rejected before it is saved or sent.
-            if (min > 0x0FFF || min <= max) throw new InvalidDataException("Límites de calibración no válidos.");
+            if (high > 0x0FFF || high <= low) throw new InvalidDataException("Límites de calibración no válidos.");
         }
     }
     // Construir el vector exacto que se envía al endpoint de datos del protocolo original.
