@@ -36,7 +36,7 @@ internal sealed class CalibrationCapture
 
     static object Snapshot(CalibrationEngine e)
     {
-        return e == null ? null : (object)new { device = e.Target, trigger = e.TriggerTarget, original = e.Original, saved = e.Saved, applied = e.Applied, triggerOriginal = e.TriggerOriginal, triggerSaved = e.TriggerSaved, triggerApplied = e.TriggerApplied, verified = e.Verified, rangeVerified = e.RangeVerified, triggerVerified = e.TriggerVerified, verificationAmbiguous = e.CommitUncertain };
+        return e == null ? null : new { device = e.Target, trigger = e.TriggerTarget, original = e.Original, saved = e.Saved, applied = e.Applied, triggerOriginal = e.TriggerOriginal, triggerSaved = e.TriggerSaved, triggerApplied = e.TriggerApplied, verified = e.Verified, rangeVerified = e.RangeVerified, triggerVerified = e.TriggerVerified, verificationAmbiguous = e.CommitUncertain };
     }
 
     internal void Finish(string error, int phase, CalibrationEngine engine)

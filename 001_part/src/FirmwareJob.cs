@@ -283,15 +283,14 @@ internal sealed class FirmwareJob
             {
                 checkIdentity();
                 Set("identified",
-                    "Dispositivo identificado en el catalogo local. Consulta nativa de f" +
-                    "irmware y escritura pendientes para este protocolo.");
+                    "Dispositivo identificado en el catalogo local. Consulta nativa de " +
+                    "firmware y escritura pendientes para este protocolo.");
                 return;
             }
-            Process process = OpenWorker("--inspect");
             string line;
             string installed;
             Dictionary<string, object> ready;
-            using (process)
+            using (Process process = OpenWorker("--inspect"))
             {
                 line = ReadWithTimeout(process);
                 ready = Parse(line);
@@ -386,9 +385,8 @@ internal sealed class FirmwareJob
                 FirmwareProfiles.Validate(bytes, prepared.ProductId,
                     prepared.Version);
                 Set("starting", "Confirmando la identidad del mando.");
-                Process process = OpenWorker("--update \"" +
-                    prepared.Path + "\"");
-                using (process)
+                using (Process process = OpenWorker("--update \"" +
+                    prepared.Path + "\""))
                 {
                     string first = ReadWithTimeout(process);
                     Trace(first);
@@ -480,8 +478,7 @@ internal sealed class FirmwareJob
                 try
                 {
                     checkIdentity();
-                    Process verify = OpenWorker("--inspect");
-                    using (verify)
+                    using (Process verify = OpenWorker("--inspect"))
                     {
                         string line = ReadWithTimeout(verify);
                         Trace(line);
