@@ -48,7 +48,7 @@ internal sealed class Bridge : IDisposable
     {
         if (origin == "null") return true;
         Uri uri; if (!Uri.TryCreate(origin, UriKind.Absolute, out uri) || uri.AbsolutePath != "/" || uri.Query != "" || uri.Fragment != "" || uri.UserInfo != "") return false;
-        if (origin == "null" || (Preview && origin == "http://127.0.0.1:43828") || origin == Origin) return true;
+        if ((Preview && origin == "http://127.0.0.1:43828") || origin == Origin) return true;
         return uri.Scheme == "https" && uri.IsDefaultPort && (uri.Host == "controllerlab.example" || uri.Host == "www.controllerlab.example");
     }
 

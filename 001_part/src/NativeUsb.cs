@@ -236,16 +236,14 @@ sealed class NativeUsb : IDisposable
             // read/write sharing, and mode 3 is OPEN_EXISTING.
             handle = CreateFile(path, 0xC0000000, 3, IntPtr.Zero, 3, 0, IntPtr.Zero);
             if (handle.IsInvalid) { handle.Dispose(); handle = null; throw new Win32Exception(); }
-            {
-                // Identificador nuevo para esta conexión.
-                connection = Guid.NewGuid().ToString("N");
-                // Backup state is reset for each connection, so a new device must be read twice
-                // again before any write is allowed.
-                previousBlock = null; previousTrigger = null; matchingReads = 0; triggerReads = 0;
-                triggerBackupWritten = false;
-                backupWritten = false; backupPath = null;
-                return new { connection = connection, vendorId = 0x045E, productId = pid, serialNumber = serial, model = ModelName(pid), engine = "Native EP0 via dc1-controller", hostCalibration = pid == 0x02EA || pid == 0x02DD || pid == 0x02D1, firmware = ReadFirmware() };
-            }
+            // Identificador nuevo para esta conexión.
+            connection = Guid.NewGuid().ToString("N");
+            // Backup state is reset for each connection, so a new device must be read twice
+            // again before any write is allowed.
+            previousBlock = null; previousTrigger = null; matchingReads = 0; triggerReads = 0;
+            triggerBackupWritten = false;
+            backupWritten = false; backupPath = null;
+            return new { connection = connection, vendorId = 0x045E, productId = pid, serialNumber = serial, model = ModelName(pid), engine = "Native EP0 via dc1-controller", hostCalibration = pid == 0x02EA || pid == 0x02DD || pid == 0x02D1, firmware = ReadFirmware() };
         }
     }
     // Consultar el firmware del modelo conectado.

@@ -10,12 +10,10 @@ sealed class SeriesNative : IDisposable
 {
     readonly object gate = new object();
     readonly List<object> frames = new List<object>();
-    readonly object queryGate = new object();
     readonly List<object> queries = new List<object>();
     IntPtr handle = IntPtr.Zero;
     string error = "";
     long received;
-    volatile bool queriesCancelled;
     Thread reader;
     volatile bool running;
     int omitted;
@@ -205,7 +203,6 @@ sealed class SeriesNative : IDisposable
             if (running) return;
             frames.Clear();
             queries.Clear();
-            queriesCancelled = false;
             received = 0;
             omitted = 0;
             // A reader stopped by an error leaves its handle open; it is closed before a new one
