@@ -32,7 +32,7 @@ internal static class Program
             if (!rejected) throw new Exception("Comando ajeno permitido");
             using (Bridge host = new Bridge())
             {
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:43827/x"); request.Proxy = null; request.Method = "POST"; request.ContentType = "application/json"; request.Headers["Origin"] = "http://127.0.0.1:43827"; request.ContentLength = 2;
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Bridge.Origin + "/x"); request.Proxy = null; request.Method = "POST"; request.ContentType = "application/json"; request.Headers["Origin"] = Bridge.Origin; request.ContentLength = 2;
                 using (Stream s = request.GetRequestStream()) s.Write(new byte[] { 123, 125 }, 0, 2);
                 try { request.GetResponse(); throw new Exception("Aceptó solicitud sin token"); }
                 catch (WebException ex) { using (HttpWebResponse response = (HttpWebResponse)ex.Response) if (response.StatusCode != HttpStatusCode.Forbidden) throw; }

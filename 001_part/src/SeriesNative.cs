@@ -273,7 +273,7 @@ sealed class SeriesNative : IDisposable
     }
     internal static bool Supported(int vid, int pid)
     {
-        return vid == 0x045e && Array.IndexOf(new[] { 0x02d1, 0x02dd, 0x02e3, 0x02ea, 0x0b00, 0x0b05, 0x0b12 }, pid) >= 0;
+        return vid == 0x045e && Array.IndexOf(NativeUsb.Pids, pid) >= 0;
     }
     /// <summary>
     /// Keeps only command 0x02 frames whose payload holds at least 20 bytes and a supported
