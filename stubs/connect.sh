@@ -4,4 +4,4 @@
 here=$(cd "$(dirname "$0")" && pwd)
 export LD_PRELOAD="$here/bin/libstubpad.so${LD_PRELOAD:+:$LD_PRELOAD}"
 export LD_LIBRARY_PATH="$here/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
-exec mono "$here/../001_part/bin/Debug/net48/AlnoMexConnect.exe" "$@"
+exec mono "$here/../AlnoMexConnect/bin/Debug/net48/AlnoMexConnect.exe" "$@"

@@ -5,7 +5,7 @@ using Xunit;
 
 public class FirmwareTests
 {
-    private static readonly string Host = Path.Combine(Tray.Root, "002_part", "bin", "Debug", "net48", "Firmware-Host.exe");
+    private static readonly string Host = Path.Combine(Tray.Root, "Firmware-Host", "bin", "Debug", "net48", "Firmware-Host.exe");
 
     [Fact]
     public void CheckOfAPadOnTheReviewedVersionIsUpToDateAndJournaled()

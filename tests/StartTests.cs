@@ -6,7 +6,7 @@ using Xunit;
 
 public class StartTests
 {
-    private static readonly string Program = Path.Combine(Tray.Root, "001_part", "bin", "Debug", "net48", "AlnoMexConnect.exe");
+    private static readonly string Program = Path.Combine(Tray.Root, "AlnoMexConnect", "bin", "Debug", "net48", "AlnoMexConnect.exe");
     private static readonly object Probe = new { c = "6f9619ff-8b86-d011-b42d-00c04fc964ff", q = 2 };
 
     [Fact]
